@@ -1,4 +1,4 @@
-using BattleTestUtility.Common.Constants;
+using static BattleTestUtility.Common.Constants;
 using System.Runtime.InteropServices;
 using System.Text;
 

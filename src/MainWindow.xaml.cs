@@ -1,4 +1,4 @@
-using BattleTestUtility.Common.Constants;
+using static BattleTestUtility.Common.Constants;
 using BattleTestUtility.Properties;
 using BattleTestUtility.Service;
 using Microsoft.WindowsAPICodePack.Dialogs;
