@@ -203,8 +203,8 @@ public partial class MainWindow : Window
     }
 
     var serverService = ServiceManager.GetService<BattleServerService>();
-    // The server is stopped only when it is Running. In any other state, this click starts it.
-    if (serverService.State == BattleServerState.Running)
+    // The server is stopped whenever it is not Stopped, as the button then shows its stop form.
+    if (serverService.State != BattleServerState.Stopped)
     {
       serverService.StopServer();
     }

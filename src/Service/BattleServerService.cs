@@ -44,11 +44,13 @@ namespace BattleTestUtility.Service
         }
 
         /// <summary>
-        /// Only a server that has reached Running is told to reload; a server still starting will
-        /// read the fresh tables from disk when it loads them.
+        /// Only a server that has reached Running, or has answered a reload before (Updated), is
+        /// told to reload; a server still starting will read the fresh tables from disk when it
+        /// loads them.
         /// </summary>
         void OnDataStateChanged(LubanDataState state) {
-            if (state == LubanDataState.Updated && State == BattleServerState.Running) {
+            if (state == LubanDataState.Updated
+                && (State == BattleServerState.Running || State == BattleServerState.Updated)) {
                 // reload data in server
                 var request = WebRequest.CreateHttp("http://localhost:8881/battle/local/reload_data");
                 var response = request.GetResponse();
