@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -87,17 +88,16 @@ namespace BattleTestUtility.Service
         /// </summary>
         internal async void RunServer(Action<String> onServerLog) {
             var javaExePath = Path.Combine(BattleServerDir, "jdks/bin/java.exe");
-            // A server already running is killed first, but its old read loop keeps running and
-            // will later set the field to null and the state to Stopped, which can land on the new
-            // run.
+            // A server already running is killed first; its old read loop ends on its own process
+            // and leaves the field and the state to the new run.
             if (serverProc != null) serverProc.Kill();
-            serverProc = new Process
+            using var proc = new Process
             {
                 StartInfo =
                 {
                     FileName = javaExePath,
-                    Arguments = "-server -Xms64m -Xmx300m -DGameDataGameService.cfg-table.dir="
-                    + Config.Inst.LubanDataServerPath + " "
+                    Arguments = "-server -Xms64m -Xmx300m -DGameDataGameService.cfg-table.dir=\""
+                    + Config.Inst.LubanDataServerPath + "\" "
                     + "-classpath " 
                     + ".\\BattleServer-0.0.1-SNAPSHOT.jar;" 
                     + ".\\lib\\amqp-client-5.14.2.jar;" 
@@ -240,16 +240,22 @@ namespace BattleTestUtility.Service
                     StandardOutputEncoding = System.Text.Encoding.UTF8
                 }
             };
+            serverProc = proc;
 
             // Starting lasts until the server prints the table-load line; if that line never
             // appears the state stays Starting until the process exits.
             State = BattleServerState.Starting;
             await Task.Run(() => {
-                // Start runs on the worker thread, so a missing java.exe surfaces as an exception
-                // from the awaited task rather than from the constructor above.
-                serverProc.Start();
-                while (!serverProc.StandardOutput.EndOfStream) {
-                    String line = serverProc.StandardOutput.ReadLine();
+                // Start runs on the worker thread; a missing java.exe ends the run below as
+                // Stopped, with the reason in the log.
+                try {
+                    proc.Start();
+                } catch (Win32Exception e) {
+                    onServerLog?.Invoke(e.Message);
+                    return;
+                }
+                while (!proc.StandardOutput.EndOfStream) {
+                    String line = proc.StandardOutput.ReadLine();
                     // Every occurrence of this marker raises Running again, so a server that logs
                     // it twice fires two state events.
                     if (line.IndexOf("GameData Table Load Successful!") != -1) {
@@ -263,10 +269,11 @@ namespace BattleTestUtility.Service
                     onServerLog?.Invoke(line);
                 }
             });
-            // Reached only once standard output hits end of stream, which in practice means the
-            // process has exited or been killed.
-            serverProc = null;
-            State = BattleServerState.Stopped;
+            // Reached once standard output hits end of stream, which in practice means the
+            // process has exited or been killed, or once the start failed. A newer run keeps the
+            // field and its state.
+            if (serverProc == proc) serverProc = null;
+            if (serverProc == null) State = BattleServerState.Stopped;
         }
     }
 }

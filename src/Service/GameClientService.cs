@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -59,12 +60,12 @@ namespace BattleTestUtility.Service
         internal async void RunClient() {
             var battleClientPath = Path.Combine(BattleClientDir, "DorraTo-BattleTest.exe");
             StopClient();
-            _clientProc = new Process
+            using var proc = new Process
             {
                 StartInfo =
                 {
                     FileName = battleClientPath,
-                    Arguments = "-p " + Config.Inst.LubanDataClientPath,
+                    Arguments = "-p \"" + Config.Inst.LubanDataClientPath + "\"",
                     WorkingDirectory = BattleClientDir,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
@@ -73,20 +74,26 @@ namespace BattleTestUtility.Service
                     StandardOutputEncoding = System.Text.Encoding.UTF8
                 }
             };
+            _clientProc = proc;
             
-            // Running is set before the process has started, so a launch failure still leaves this
-            // state until the exception escapes.
+            // Running is set before the process has started, so a launch failure holds this state
+            // until the run ends below as Stopped.
             State = GameClientState.Running;
             await Task.Run(()=>{
-                _clientProc.Start();
-                while (!_clientProc.StandardOutput.EndOfStream) {
-                    Console.WriteLine(_clientProc.StandardOutput.ReadLine());
+                try {
+                    proc.Start();
+                } catch (Win32Exception e) {
+                    Console.WriteLine(e.Message);
+                    return;
+                }
+                while (!proc.StandardOutput.EndOfStream) {
+                    Console.WriteLine(proc.StandardOutput.ReadLine());
                 }
             });
-            // Runs only after the output stream closes; a StopClient followed by RunClient can let
-            // an earlier loop null the newer process here.
-            _clientProc = null;
-            State = GameClientState.Stopped;
+            // Runs only after the output stream closes or the start failed; after a StopClient
+            // and RunClient, the newer run keeps the field and its state.
+            if (_clientProc == proc) _clientProc = null;
+            if (_clientProc == null) State = GameClientState.Stopped;
         }
 
         /// <summary>

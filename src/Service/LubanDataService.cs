@@ -55,7 +55,7 @@ namespace BattleTestUtility.Service
         /// </summary>
         async Task<String> CompileExcel(String bat) {
             String batPath = Path.Combine(configDir, bat);
-            var proc = new Process {
+            using var proc = new Process {
                 StartInfo = {
                     FileName = batPath,
                     WorkingDirectory = configDir,
