@@ -24,9 +24,9 @@ public partial class MainWindow : Window
     // follow that change are not missed.
     var eventService = ServiceManager.GetService<EventService>();
     txtDataTip.Visibility = Visibility.Visible;
-    eventService.On<LubanDataState>("EVENT_LubanData_STATE_CHANGED", OnDataStateChanged);
-    eventService.On<BattleServerState>("EVENT_BattleServer_STATE_CHANGED", OnBattleServerStateChanged);
-    eventService.On<GameClientState>("EVENT_GameClient_STATE_CHANGED", OnGameClientStateChanged);
+    eventService.On<LubanDataState>(Events.LubanData_STATE_CHANGED, OnDataStateChanged);
+    eventService.On<BattleServerState>(Events.BattleServer_STATE_CHANGED, OnBattleServerStateChanged);
+    eventService.On<GameClientState>(Events.GameClient_STATE_CHANGED, OnGameClientStateChanged);
     // A saved folder is reused only if it still has Configs and Tools subfolders; otherwise the
     // tip stays visible and nothing is emitted.
     if (CheckIsLubanProject(config.DataFolderPath))
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     // The setter writes to config.ini immediately, so the choice survives a restart.
     config.DataFolderPath = dir;
     txtDatFolder.Text = dir;
-    eventService.Emit("EVENT_LubanData_DIR_CHANGED", dir);
+    eventService.Emit(Events.LubanData_DIR_CHANGED, dir);
     txtDataTip.Visibility = Visibility.Hidden;
   }
 
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
       // An invalid choice shows an error and leaves the previous folder and settings unchanged.
       if (CheckIsLubanProject(dir))
       {
-        SetupDataDir(dialog.FileName);
+        SetupDataDir(dir);
       }
       else
       {
