@@ -46,9 +46,9 @@ namespace BattleTestUtility.Service
             if (_services.ContainsKey(typeof(T))) {
                 return;
             }
-            T _inst = new T();
-            _services[typeof(T)] = _inst;
-            _inst.OnCreated();
+            T service = new T();
+            _services[typeof(T)] = service;
+            service.OnCreated();
         }
 
         /// <summary>
