@@ -66,17 +66,17 @@ namespace BattleTestUtility.Service
                 }
             };
 
-            Task<String> task = Task.Run(() => {
+            return await Task.Run(() => {
                 proc.Start();
                 String outp = "";
-                bool fileOutp = false;
+                bool failOutp = false;
                 while (!proc.StandardOutput.EndOfStream) {
                     String line = proc.StandardOutput.ReadLine();
                     Console.WriteLine(line);
                     if (line.IndexOf("GenJob fail") != -1) {
-                        fileOutp = true;
+                        failOutp = true;
                     }
-                    if (fileOutp) {
+                    if (failOutp) {
                         outp += line + Environment.NewLine;
                     }
                     // The batch is killed once it prints a result banner, so this read does not
@@ -85,14 +85,12 @@ namespace BattleTestUtility.Service
                         proc.Kill();
                     }
                 }
-                if (fileOutp) {
+                if (failOutp) {
                     return outp;
                 }else {
                     return "";
                 }
             });
-            await task;
-            return task.Result;
         }
 
         /// <summary>
